@@ -64,7 +64,7 @@ namespace KNmCdtorServer
             listener.Stop();
             lock (clients)
             {
-                clients.ForEach(c => c.Close());
+                clients.ForEach(c => { c.Client.LingerState = new LingerOption(true, 0); c.Close(); });
                 clients.Clear();
             }
         }

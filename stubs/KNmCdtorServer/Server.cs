@@ -58,7 +58,7 @@ namespace KNmCdtorServer
             });
         }
 
-        // Stops listening and drops every open session.
+        // Stops listening and drops every open session with a reset, as a server that goes down does.
         public void Stop()
         {
             listener.Stop();

@@ -20,8 +20,7 @@ namespace Example
             if (code == 1) return;
 
             kactus.EjecutarSQL(new object[] { "CREATE TABLE IF NOT EXISTS empleados (codigo INTEGER PRIMARY KEY, nombre TEXT)" }, out _, out _);
-            kactus.EjecutarSQL(new object[] { "INSERT OR REPLACE INTO empleados VALUES ($1, $2)", 1, "Ana" }, out _, out error);
-            kactus.EjecutarSQL(new object[] { "INSERT OR REPLACE INTO empleados VALUES ($1, $2)", 2, "Luis" }, out _, out error);
+            kactus.EjecutarSQL(new object[] { "INSERT OR REPLACE INTO empleados VALUES ($1, $2), ($3, $4)", 1, "Ana", 2, "Luis" }, out _, out _);
             kactus.EjecutarSQL(new object[] { "SELECT * FROM empleados" }, out object written, out error);
             Console.WriteLine("EjecutarSQL: " + Show(written) + " " + error);
 

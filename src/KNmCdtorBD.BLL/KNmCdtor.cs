@@ -301,8 +301,7 @@ namespace KNmCdtorBD
             {
                 g_data_in = p_data_in;
                 object[] dataOut;
-                object[] dataIn = (object[])p_data_in;
-                int intReturn = com.ProgramLogin(dataIn, out dataOut, out p_txtError);
+                int intReturn = com.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
                 p_data_out = dataOut;
                 return intReturn;
             }
@@ -417,12 +416,10 @@ namespace KNmCdtorBD
 
         public void BuscarPathProgramaArreglo(object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object pDataOUT)
         {
-            object[] dataIn;
             try
             {
-                dataIn = (object[])pArrPrograma;
                 object[] dataOut;
-                com.BuscarPathProgramaArreglo(dataIn, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
                 pDataOUT = dataOut;
             }
             catch (FaultException e)
@@ -446,12 +443,9 @@ namespace KNmCdtorBD
 
         public int GenerarRMT(object pDataIN)
         {
-            object[] dataIn;
             try
             {
-                dataIn = (object[])pDataIN;
-                int intReturn = com.GenerarRMT(dataIn);
-                return intReturn;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -475,11 +469,9 @@ namespace KNmCdtorBD
 
         public void AsignaEmpresa(object pDataIN)
         {
-            object[] dataIn;
             try
             {
-                dataIn = (object[])pDataIN;
-                com.AsignaEmpresa(dataIn);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -502,13 +494,11 @@ namespace KNmCdtorBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] dataIn;
             object[] dataOut;
             int intReturn;
             try
             {
-                dataIn = (object[])pDataIN;
-                intReturn = com.EjecutarSQL(dataIn, out dataOut, out pStError);
+                intReturn = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
                 pDataOUT = dataOut;
                 return intReturn;
             }
@@ -519,18 +509,16 @@ namespace KNmCdtorBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object[] dataInCom = (object[])pDataIN;
                 object[] dataOutCom;
-                int intReturnCom = com.EjecutarSQL(dataInCom, out dataOutCom, out pStError);
+                int intReturnCom = com.EjecutarSQL((object[])pDataIN, out dataOutCom, out pStError);
                 pDataOUT = dataOutCom;
                 return intReturnCom;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object[] dataInCom = (object[])pDataIN;
                 object[] dataOutCom;
-                int intReturnCom = com.EjecutarSQL(dataInCom, out dataOutCom, out pStError);
+                int intReturnCom = com.EjecutarSQL((object[])pDataIN, out dataOutCom, out pStError);
                 pDataOUT = dataOutCom;
                 return intReturnCom;
             }
